@@ -2,13 +2,17 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.ServiceProcess;
+using itcam;
 
 partial class Module
 {
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe uint strlen(sbyte* str);
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -22,34 +26,42 @@ partial class Module
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SpecialName]
     public static extern unsafe std._Lockit* LockitAcquire(std._Lockit* lockit, int kind);
+    [DllImport("msvcrt", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe void delete(void* block);
+    [DllImport("msvcrt", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe void* @new(uint size);
+    [DllImport("advapi32.dll")]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int DeleteService(SC_HANDLE__* hService);
+    [DllImport("advapi32.dll")]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe SC_HANDLE__* OpenServiceW(SC_HANDLE__* hSCManager, ushort* lpServiceName, uint dwDesiredAccess);
+    [DllImport("advapi32.dll")]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int CloseServiceHandle(SC_HANDLE__* hSCObject);
+    [DllImport("advapi32.dll")]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe SC_HANDLE__* CreateServiceW(SC_HANDLE__* hSCManager, ushort* lpServiceName, ushort* lpDisplayName, uint dwDesiredAccess, uint dwServiceType, uint dwStartType, uint dwErrorControl, ushort* lpBinaryPathName, ushort* lpLoadOrderGroup, uint* lpdwTagId, ushort* lpDependencies, ushort* lpServiceStartName, ushort* lpPassword);
+    [DllImport("kernel32.dll")]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern uint GetLastError();
+    [DllImport("advapi32.dll")]
     [SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -145,12 +157,23 @@ partial class Module
         return self;
     }
     /// <summary>
-    /// StringToHGlobalAuto allocates unmanaged memory that the caller owns and must free with
-    /// Marshal.FreeHGlobal. On Windows it produces UTF-16, which fits the ushort* return type.
+    /// Raises the reference count of the shared locale implementation, the int after its vtable
+    /// pointer, under the locale lock (kind 0).
+    /// </summary>
+    public static unsafe void LocaleImplIncrementReference(int implementation)
+    {
+        std._Lockit lockit;
+        LockitAcquire(&lockit, 0);
+        *(int*)(implementation + 4) += 1;
+        LockitRelease(&lockit);
+    }
+    /// <summary>
+    /// StringToHGlobalUni allocates unmanaged memory that the caller owns and must free with
+    /// Marshal.FreeHGlobal. It produces UTF-16 on every system, which fits the ushort* return type.
     /// </summary>
     public static unsafe ushort* GetUnManagedString(string s)
     {
-        IntPtr intPtr = Marshal.StringToHGlobalAuto(s);
+        IntPtr intPtr = Marshal.StringToHGlobalUni(s);
         return (ushort*)intPtr.ToPointer();
     }
     /// <summary>
@@ -209,6 +232,63 @@ partial class Module
     {
         uint length = strlen(_Ptr);
         return StringAssign(self, _Ptr, length);
+    }
+    /// <summary>
+    /// Assigns up to _Count characters of _Right from _Roff on; uint.MaxValue as the count takes
+    /// the rest. When _Right is self, the kept part moves to the front of its own buffer.
+    /// </summary>
+    public static unsafe std.b* StringAssign(std.b* self, std.b* _Right, uint _Roff, uint _Count)
+    {
+        uint size = *(uint*)((byte*)_Right + 20);
+        if (size < _Roff)
+        {
+            StringThrowRange((std._String_base*)self);
+        }
+        uint count = size - _Roff;
+        if (_Count < count)
+        {
+            count = _Count;
+        }
+        if (self != _Right)
+        {
+            return StringAssign(self, StringPointer(_Right) + _Roff, count);
+        }
+        sbyte* buffer = StringPointer(self);
+        Move(buffer, buffer + _Roff, count);
+        *(uint*)((byte*)self + 20) = count;
+        *(buffer + count) = 0;
+        return self;
+    }
+    /// <summary>
+    /// Copies _Count bytes from _Ptr. Past the capacity the text moves to a new heap block of
+    /// _Count characters, 16 or more, the capacity by which StringCStr and StringReset find it.
+    /// </summary>
+    public static unsafe std.b* StringAssign(std.b* self, sbyte* _Ptr, uint _Count)
+    {
+        if (StringInside(self, _Ptr))
+        {
+            return StringAssign(self, self, (uint)(_Ptr - StringPointer(self)), _Count);
+        }
+        if (StringMaxSize(self) < _Count)
+        {
+            StringThrowLength((std._String_base*)self);
+        }
+        uint capacity = *(uint*)((byte*)self + 24);
+        if (capacity < _Count)
+        {
+            sbyte* ptr = AllocatorAllocate((std.at*)self, _Count + 1u);
+            if (16u <= capacity)
+            {
+                AllocatorDeallocate((std.at*)self, *(sbyte**)((byte*)self + 4), capacity + 1u);
+            }
+            *(sbyte**)((byte*)self + 4) = ptr;
+            *(uint*)((byte*)self + 24) = _Count;
+        }
+        sbyte* buffer = StringPointer(self);
+        Move(buffer, _Ptr, _Count);
+        *(uint*)((byte*)self + 20) = _Count;
+        *(buffer + _Count) = 0;
+        return self;
     }
     /// <summary>
     /// Returns the heap or the inline buffer by the same capacity rule as StringReset. Anything
@@ -317,5 +397,58 @@ partial class Module
     public static unsafe sbyte* Allocate(uint _Count, sbyte* hint)
     {
         return (sbyte*)@new(_Count);
+    }
+    /// <summary>
+    /// With no argument runs the service; -install and -uninstall register and remove it through
+    /// the Service Control Manager, and a failed call prints its GetLastError code.
+    /// </summary>
+    public static unsafe int Main(string[] args)
+    {
+        if (args.Length == 0)
+        {
+            ServiceBase.Run(new itcamWinService());
+            return 0;
+        }
+        bool install = string.Equals(args[0], "-install", StringComparison.OrdinalIgnoreCase);
+        if (!install && !string.Equals(args[0], "-uninstall", StringComparison.OrdinalIgnoreCase))
+        {
+            Console.Error.WriteLine("Usage: itcamWinService.exe [-install | -uninstall]");
+            return 1;
+        }
+        ushort* name = GetUnManagedString("itcamWinService");
+        ushort* path = GetUnManagedString(typeof(Module).Assembly.Location);
+        // SC_MANAGER_ALL_ACCESS
+        SC_HANDLE__* manager = OpenSCManagerW(null, null, 0xF003Fu);
+        SC_HANDLE__* service = null;
+        if (manager != null)
+        {
+            // SERVICE_ALL_ACCESS, SERVICE_WIN32_OWN_PROCESS, SERVICE_DEMAND_START and
+            // SERVICE_ERROR_NORMAL; or DELETE to remove it.
+            service = install
+                ? CreateServiceW(manager, name, name, 0xF01FFu, 0x10u, 3u, 1u, path, null, null, null, null, null)
+                : OpenServiceW(manager, name, 0x10000u);
+        }
+        uint error = 0u;
+        if (service == null || (!install && DeleteService(service) == 0))
+        {
+            error = GetLastError();
+        }
+        if (service != null)
+        {
+            CloseServiceHandle(service);
+        }
+        if (manager != null)
+        {
+            CloseServiceHandle(manager);
+        }
+        Marshal.FreeHGlobal((IntPtr)name);
+        Marshal.FreeHGlobal((IntPtr)path);
+        if (error != 0u)
+        {
+            Console.Error.WriteLine(args[0] + " failed with error " + error);
+            return 1;
+        }
+        Console.WriteLine(install ? "itcamWinService installed." : "itcamWinService uninstalled.");
+        return 0;
     }
 }
