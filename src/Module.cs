@@ -239,7 +239,7 @@ partial class Module
     /// </summary>
     public static unsafe std.b* StringAssign(std.b* self, std.b* _Right, uint _Roff, uint _Count)
     {
-        uint size = *(uint*)((byte*)_Right + 20);
+        uint size = StringSize(_Right);
         if (size < _Roff)
         {
             StringThrowRange((std._String_base*)self);

@@ -116,7 +116,8 @@ int DeleteService(handle *service)
     if (!find(service->name, out)) {
         fclose(out);
         remove(rest);
-        return fail(ERROR_SERVICE_DOES_NOT_EXIST) != NULL;
+        fail(ERROR_SERVICE_DOES_NOT_EXIST);
+        return 0;
     }
     fclose(out);
     return rename(rest, path) == 0;
