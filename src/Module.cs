@@ -181,7 +181,7 @@ partial class Module
     /// first inline byte. StringAssign reads these fields, so they must be set before the copy.
     /// </summary>
     [SpecialName]
-    public static unsafe std.b* StringConstruct(std.b* self, std.b* _Right)
+    public static unsafe std.basic_string* StringConstruct(std.basic_string* self, std.basic_string* _Right)
     {
         *(uint*)((byte*)self + 24) = 15u;
         *(uint*)((byte*)self + 20) = 0u;
@@ -196,7 +196,7 @@ partial class Module
     /// zero-terminated.
     /// </summary>
     [SpecialName]
-    public static unsafe std.b* StringConstruct(std.b* self, sbyte* _Ptr)
+    public static unsafe std.basic_string* StringConstruct(std.basic_string* self, sbyte* _Ptr)
     {
         *(uint*)((byte*)self + 24) = 15u;
         *(uint*)((byte*)self + 20) = 0u;
@@ -209,7 +209,7 @@ partial class Module
     /// Returns the string to the empty inline state. The heap block is freed only when capacity is
     /// 16 or more. Below that the characters live inside the object and there is nothing to free.
     /// </summary>
-    public static unsafe void StringReset(std.b* self)
+    public static unsafe void StringReset(std.basic_string* self)
     {
         // Capacity at offset 24 decides where the characters are. At 16 or more, offset 4 holds a
         // heap pointer; otherwise offset 4 is the start of the inline buffer.
@@ -224,11 +224,11 @@ partial class Module
     /// <summary>
     /// Size at offset 20 counts characters and excludes the terminating zero.
     /// </summary>
-    public static unsafe uint StringSize(std.b* self)
+    public static unsafe uint StringSize(std.basic_string* self)
     {
         return *(uint*)((byte*)self + 20);
     }
-    public static unsafe std.b* StringAssign(std.b* self, sbyte* _Ptr)
+    public static unsafe std.basic_string* StringAssign(std.basic_string* self, sbyte* _Ptr)
     {
         uint length = strlen(_Ptr);
         return StringAssign(self, _Ptr, length);
@@ -237,7 +237,7 @@ partial class Module
     /// Assigns up to _Count characters of _Right from _Roff on; uint.MaxValue as the count takes
     /// the rest. When _Right is self, the kept part moves to the front of its own buffer.
     /// </summary>
-    public static unsafe std.b* StringAssign(std.b* self, std.b* _Right, uint _Roff, uint _Count)
+    public static unsafe std.basic_string* StringAssign(std.basic_string* self, std.basic_string* _Right, uint _Roff, uint _Count)
     {
         uint size = StringSize(_Right);
         if (size < _Roff)
@@ -263,7 +263,7 @@ partial class Module
     /// Copies _Count bytes from _Ptr. Past the capacity the text moves to a new heap block of
     /// _Count characters, 16 or more, the capacity by which StringCStr and StringReset find it.
     /// </summary>
-    public static unsafe std.b* StringAssign(std.b* self, sbyte* _Ptr, uint _Count)
+    public static unsafe std.basic_string* StringAssign(std.basic_string* self, sbyte* _Ptr, uint _Count)
     {
         if (StringInside(self, _Ptr))
         {
@@ -276,10 +276,10 @@ partial class Module
         uint capacity = *(uint*)((byte*)self + 24);
         if (capacity < _Count)
         {
-            sbyte* ptr = AllocatorAllocate((std.at*)self, _Count + 1u);
+            sbyte* ptr = AllocatorAllocate((std.allocator*)self, _Count + 1u);
             if (16u <= capacity)
             {
-                AllocatorDeallocate((std.at*)self, *(sbyte**)((byte*)self + 4), capacity + 1u);
+                AllocatorDeallocate((std.allocator*)self, *(sbyte**)((byte*)self + 4), capacity + 1u);
             }
             *(sbyte**)((byte*)self + 4) = ptr;
             *(uint*)((byte*)self + 24) = _Count;
@@ -294,7 +294,7 @@ partial class Module
     /// Returns the heap or the inline buffer by the same capacity rule as StringReset. Anything
     /// that changes capacity without moving the data breaks this choice.
     /// </summary>
-    public static unsafe sbyte* StringCStr(std.b* self)
+    public static unsafe sbyte* StringCStr(std.basic_string* self)
     {
         sbyte* buffer;
         if (16u <= *(uint*)((byte*)self + 24))
@@ -308,21 +308,21 @@ partial class Module
         return buffer;
     }
     [SpecialName]
-    public static unsafe std.az* ConstructFromAllocator(std.az* self, std.at* _Al)
+    public static unsafe std._String_val* ConstructFromAllocator(std._String_val* self, std.allocator* _Al)
     {
         return self;
     }
     [SpecialName]
-    public static unsafe std.at* AllocatorConstruct(std.at* self)
+    public static unsafe std.allocator* AllocatorConstruct(std.allocator* self)
     {
         return self;
     }
     [SpecialName]
-    public static unsafe std.at* AllocatorConstruct(std.at* self, std.at* other)
+    public static unsafe std.allocator* AllocatorConstruct(std.allocator* self, std.allocator* other)
     {
         return self;
     }
-    public static unsafe sbyte* StringPointer(std.b* self)
+    public static unsafe sbyte* StringPointer(std.basic_string* self)
     {
         sbyte* buffer;
         if (16u <= *(uint*)((byte*)self + 24))
@@ -338,11 +338,11 @@ partial class Module
     /// <summary>
     /// count is ignored because delete needs only the pointer.
     /// </summary>
-    public static unsafe void AllocatorDeallocate(std.at* self, sbyte* _Ptr, uint count)
+    public static unsafe void AllocatorDeallocate(std.allocator* self, sbyte* _Ptr, uint count)
     {
         delete(_Ptr);
     }
-    public static unsafe uint StringMaxSize(std.b* self)
+    public static unsafe uint StringMaxSize(std.basic_string* self)
     {
         return 4294967294u;
     }
@@ -351,7 +351,7 @@ partial class Module
     /// outside. Example: for size 5 at start p, p+4 is inside and p+5 is not.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public static unsafe bool StringInside(std.b* self, sbyte* _Ptr)
+    public static unsafe bool StringInside(std.basic_string* self, sbyte* _Ptr)
     {
         // Capacity is read once and used for both bounds, so both use the same buffer.
         uint capacity = *(uint*)((byte*)self + 24);
@@ -386,11 +386,11 @@ partial class Module
     /// Allocates _Count bytes through the native new. The block must go back through delete, as
     /// AllocatorDeallocate does.
     /// </summary>
-    public static unsafe sbyte* AllocatorAllocate(std.at* self, uint _Count)
+    public static unsafe sbyte* AllocatorAllocate(std.allocator* self, uint _Count)
     {
         return (sbyte*)@new(_Count);
     }
-    public static unsafe uint AllocatorMaxSize(std.at* self)
+    public static unsafe uint AllocatorMaxSize(std.allocator* self)
     {
         return uint.MaxValue / 1u;
     }

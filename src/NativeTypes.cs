@@ -15,13 +15,13 @@ namespace std
 	/// 20 and the capacity at 24.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 28)]
-	public struct b { }
+	public struct basic_string { }
 
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
-	public struct az { }
+	public struct _String_val { }
 
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
-	public struct at { }
+	public struct allocator { }
 
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	public struct _Timevec { }

@@ -3,7 +3,7 @@ using Xunit;
 
 public unsafe class StringTests
 {
-	private static string read(std.b* text)
+	private static string read(std.basic_string* text)
 	{
 		Assert.Equal(Module.StringSize(text), Module.strlen(Module.StringCStr(text)));
 		return Marshal.PtrToStringAnsi((System.IntPtr)Module.StringCStr(text));
@@ -12,7 +12,7 @@ public unsafe class StringTests
 	[Fact]
 	public void constructsShortAndLongTextAndAssignsFromItsOwnText()
 	{
-		std.b shortText, longText;
+		std.basic_string shortText, longText;
 		fixed (byte* c = new byte[] { (byte)'a', (byte)'b', (byte)'c', 0 })
 		{
 			Module.StringConstruct(&shortText, (sbyte*)c);
@@ -35,7 +35,7 @@ public unsafe class StringTests
 	[Fact]
 	public void copiesAPartOfAnotherStringAndGrowsFromHeapToHeap()
 	{
-		std.b source, copy;
+		std.basic_string source, copy;
 		fixed (byte* c = System.Text.Encoding.ASCII.GetBytes("0123456789abcdefgh\0"))
 		{
 			Module.StringConstruct(&source, (sbyte*)c);
@@ -46,7 +46,7 @@ public unsafe class StringTests
 		Assert.Equal("abcdefgh", read(&copy));
 		Module.StringAssign(&copy, &source, 2u, 3u);
 		Assert.Equal("234", read(&copy));
-		std.b* sourcePointer = &source;
+		std.basic_string* sourcePointer = &source;
 		Assert.ThrowsAny<System.Exception>(() => Module.StringAssign(sourcePointer, sourcePointer, 19u, 1u));
 
 		fixed (byte* c = System.Text.Encoding.ASCII.GetBytes("a text longer than the first heap block\0"))
