@@ -173,8 +173,7 @@ partial class Module
     /// </summary>
     public static unsafe ushort* GetUnManagedString(string s)
     {
-        IntPtr intPtr = Marshal.StringToHGlobalUni(s);
-        return (ushort*)intPtr.ToPointer();
+        return (ushort*)Marshal.StringToHGlobalUni(s).ToPointer();
     }
     /// <summary>
     /// Sets an empty string in its inline state: capacity 15, size 0 and a terminating zero in the
@@ -201,8 +200,7 @@ partial class Module
         *(uint*)((byte*)self + 24) = 15u;
         *(uint*)((byte*)self + 20) = 0u;
         *(sbyte*)((byte*)self + 4) = 0;
-        uint length = strlen(_Ptr);
-        StringAssign(self, _Ptr, length);
+        StringAssign(self, _Ptr, strlen(_Ptr));
         return self;
     }
     /// <summary>
@@ -230,8 +228,7 @@ partial class Module
     }
     public static unsafe std.basic_string* StringAssign(std.basic_string* self, sbyte* _Ptr)
     {
-        uint length = strlen(_Ptr);
-        return StringAssign(self, _Ptr, length);
+        return StringAssign(self, _Ptr, strlen(_Ptr));
     }
     /// <summary>
     /// Assigns up to _Count characters of _Right from _Roff on; uint.MaxValue as the count takes
@@ -392,7 +389,7 @@ partial class Module
     }
     public static unsafe uint AllocatorMaxSize(std.allocator* self)
     {
-        return uint.MaxValue / 1u;
+        return uint.MaxValue;
     }
     public static unsafe sbyte* Allocate(uint _Count, sbyte* hint)
     {
